@@ -1,0 +1,31 @@
+-- The blog's database (SQLite stands in for SQL Server); the start command creates App_Data/blog.db from it.
+PRAGMA journal_mode = WAL;
+
+CREATE TABLE users (name TEXT PRIMARY KEY, pwd TEXT NOT NULL);
+-- the owner: admin / x3blog (SHA1 of the password)
+INSERT INTO users VALUES ('admin', 'AD13423A0F11CA0988CB69346D142790CA6551BB');
+
+CREATE TABLE blog (title TEXT, description TEXT, photo TEXT, name TEXT, views INTEGER NOT NULL DEFAULT 0);
+INSERT INTO blog VALUES ('X3BLOG', 'X3BLOG', 'head.jpg', 'admin', 0);
+
+CREATE TABLE topic (
+	id INTEGER PRIMARY KEY AUTOINCREMENT,
+	title TEXT NOT NULL,
+	content TEXT,
+	summary TEXT,
+	tags TEXT,
+	sort INTEGER NOT NULL DEFAULT 1,
+	public BOOLEAN NOT NULL DEFAULT 1,
+	hometop BOOLEAN NOT NULL DEFAULT 0,
+	sorttop BOOLEAN NOT NULL DEFAULT 0,
+	created DATETIME NOT NULL,
+	updated DATETIME NOT NULL
+);
+CREATE TABLE topicstat (topic INTEGER PRIMARY KEY, views INTEGER NOT NULL DEFAULT 0, comments INTEGER NOT NULL DEFAULT 0, trackbacks INTEGER NOT NULL DEFAULT 0);
+CREATE TABLE tag (id INTEGER PRIMARY KEY AUTOINCREMENT, name TEXT NOT NULL UNIQUE, hits INTEGER NOT NULL DEFAULT 0);
+CREATE TABLE topictag (topic INTEGER NOT NULL, tag INTEGER NOT NULL, PRIMARY KEY (topic, tag));
+
+CREATE TABLE leave (id INTEGER PRIMARY KEY AUTOINCREMENT, sign TEXT, site TEXT, content TEXT, public BOOLEAN NOT NULL, created DATETIME NOT NULL);
+
+CREATE TABLE album (id INTEGER PRIMARY KEY AUTOINCREMENT, comments INTEGER NOT NULL DEFAULT 0, views INTEGER NOT NULL DEFAULT 0, created DATETIME NOT NULL);
+INSERT INTO album (id, created) VALUES (1, datetime('now', 'localtime'));
