@@ -98,6 +98,16 @@ namespace ObdeDex.Blog.Tests
 			return doc;
 		}
 
+		/// <summary>Posts a topic as the owner; its id.</summary>
+		public string PostTopic(string title, string tags, string sort = "1", string summary = "", string quote = "", string content = "<p>Some text</p>")
+		{
+			Assert.Equal("", Owner("PostTopic.ashx", "title", title, "content", content, "tags", tags, "summary", summary, "sort", sort, "public", "true", "quote", quote));
+			return Xml("GetTopicList.ashx", null, "p", "1", "sz", "1").SelectSingleNode("root/row/@id").Value;
+		}
+
+		/// <summary>A name no other test uses.</summary>
+		public static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 6);
+
 		/// <summary>Waits for a background task to have written what check looks for.</summary>
 		public static void Eventually(Func<bool> check)
 		{

@@ -85,7 +85,7 @@ namespace ObdeDex.Blog
 				if ( c > 0 )
 				{
 					int _sz = sz;
-					if ( (int)Math.Ceiling((decimal)c/(decimal)sz) == p )
+					if ( (int)Math.Ceiling((decimal)c/(decimal)sz) == p && c % sz > 0 )
 					{
 						_sz = c % sz;
 					}

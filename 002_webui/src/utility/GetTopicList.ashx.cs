@@ -41,7 +41,7 @@ namespace ObdeDex.Blog
 			
 			querys.Add( "c", c.ToString() );
 		
-			if ( (int)Math.Ceiling((decimal)c/(decimal)sz) == p )
+			if ( (int)Math.Ceiling((decimal)c/(decimal)sz) == p && c % sz > 0 )
 			{
 				_sz = c % sz;
 			}
