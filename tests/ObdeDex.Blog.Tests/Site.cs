@@ -18,7 +18,7 @@ namespace ObdeDex.Blog.Tests
 	{
 		public readonly string Root = Path.Combine(Path.GetTempPath(), "x3blog-test-" + Guid.NewGuid().ToString("N"));
 		public readonly int Port = FreePort();
-		public readonly string Ticket;
+		public string Ticket { get; private set; }
 		private readonly HttpClient client = new HttpClient(new HttpClientHandler { UseCookies = false, AllowAutoRedirect = false });
 
 		public Site()
@@ -33,13 +33,32 @@ namespace ObdeDex.Blog.Tests
 			try
 			{
 				Assert.Equal(0, start.ExitCode);
-				HttpResponseMessage login = Send("Login.ashx", null, "name", "admin", "pwd", "x3blog");
-				Ticket = login.Headers.GetValues("Set-Cookie").First().Split(';')[0];
+				Login();
 			}
 			catch
 			{
 				Dispose();
 				throw;
+			}
+		}
+
+		/// <summary>Logs in as the owner, again while a restarting application turns the ticket down.</summary>
+		public void Login()
+		{
+			Eventually(() =>
+			{
+				HttpResponseMessage login = Send("Login.ashx", null, "name", "admin", "pwd", "x3blog");
+				Ticket = login.Headers.Contains("Set-Cookie") ? login.Headers.GetValues("Set-Cookie").First().Split(';')[0] : null;
+				return Ticket != null && !Owner("GetLeave.ashx", "publish", "false").Contains("alert(");
+			});
+		}
+
+		/// <summary>The cookie that the verification code page would set for code.</summary>
+		public static string Code(string cookie, string code)
+		{
+			using (var md5 = System.Security.Cryptography.MD5.Create())
+			{
+				return cookie + "=" + string.Concat(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(code.ToUpper())).Select(b => b.ToString("X2")));
 			}
 		}
 
@@ -111,8 +130,13 @@ namespace ObdeDex.Blog.Tests
 		/// <summary>Waits for a background task to have written what check looks for.</summary>
 		public static void Eventually(Func<bool> check)
 		{
-			for (int i = 0; i < 50 && !check(); i++)
+			for (int i = 0; i < 100; i++)
 			{
+				try
+				{
+					if (check()) return;
+				}
+				catch (Exception) { }
 				System.Threading.Thread.Sleep(100);
 			}
 			Assert.True(check());

@@ -29,7 +29,10 @@ namespace ObdeDex.Blog.Task
 		
 		public virtual void GetObjectData(SerializationInfo info, StreamingContext context)
 		{
-			info.AddValue("params", Params);
+			// Mono's Request.Form copies carry a comparer that can't be serialized
+			NameValueCollection copy = new NameValueCollection(StringComparer.OrdinalIgnoreCase);
+			copy.Add(Params);
+			info.AddValue("params", copy);
 		}
 	}
 	#endregion
