@@ -158,7 +158,7 @@ namespace ObdeDex.Blog
 					node.Attributes["cover"].Value = "0";
 				}
 				File.Delete(Path.Combine(photoRoot,path));
-				File.Delete(Path.Combine(photoRoot,"thumb/"+path));
+				File.Delete(Path.Combine(photoRoot,"Thumb/"+path));
 				node.RemoveChild(item);
 			}
 		}

@@ -137,7 +137,7 @@ namespace ObdeDex.Blog.Uploader
                     {
                         UploadedFile file = collection[i];
                         ObdeDex.AjaxUpload.Providers.FileUploadLocation location=(ObdeDex.AjaxUpload.Providers.FileUploadLocation)file.Location;
-                        string fullName = location.FileName.Replace("/", "\\");
+                        string fullName = location.FileName;
                         filesName[i] =  fullName;
                         Thumb(fullName, "Thumb", THUMB_WIDTH, THUMB_HEIGHT);
                     }
@@ -147,7 +147,7 @@ namespace ObdeDex.Blog.Uploader
                 {
                     UploadedFile file = collection[0];
                     ObdeDex.AjaxUpload.Providers.FileUploadLocation location = (ObdeDex.AjaxUpload.Providers.FileUploadLocation)file.Location;
-                    string fullName = location.FileName.Replace("/", "\\");
+                    string fullName = location.FileName;
                     Thumb(fullName,string.Empty, FACE_MAX_WIDTH);
                     Mutex(fullName);
                     UpdatePhoto(fullName);

@@ -12,7 +12,7 @@ namespace ObdeDex.Blog.Uploader
 
         public void ProcessRequest(HttpContext context)
         {
-            Ticket ticket = Ticket.Get("user");
+            Ticket ticket = Ticket.Get("ticket");
 
             if (ticket != null && ticket.Authenticate())
             {

@@ -41,7 +41,7 @@ namespace ObdeDex.Blog.Uploader
 					throw new InvalidDataException(StringResource.GetField("invitedfiletype"));
 				}
 
-				string physicalPath = Path.Combine(AppPath.PhysicalPath, requestPath.Replace("/", "\\"));
+				string physicalPath = Path.Combine(AppPath.PhysicalPath, requestPath);
 				if (!Directory.Exists(physicalPath))
 				{
 					Directory.CreateDirectory(physicalPath);
