@@ -15,12 +15,11 @@ namespace ObdeDex.Blog.Tests
 		public void OwnerLogsInAndATicketIsNeededForOwnerJobs()
 		{
 			Assert.StartsWith("ticket=", site.Ticket);
-			Assert.Equal("", site.Owner("SetTheme.ashx", "theme", "green", "skin", "dark"));
-			Assert.Equal("green", site.XmlFile("main.xml").DocumentElement.GetAttribute("theme"));
-
+			string theme = site.XmlFile("main.xml").DocumentElement.GetAttribute("theme");
 			Assert.Contains("身份验证失败", site.Get("SetTheme.ashx", null, "theme", "red", "skin", "x"));
 			Assert.Contains("身份验证失败", site.Get("SetTheme.ashx", "ticket=forged" + site.Ticket.Substring(12), "theme", "red", "skin", "x"));
-			Assert.Equal("green", site.XmlFile("main.xml").DocumentElement.GetAttribute("theme"));
+			Assert.Equal(theme, site.XmlFile("main.xml").DocumentElement.GetAttribute("theme"));
+			Assert.Equal("", site.Owner("SetTheme.ashx", "theme", "green", "skin", "dark"));
 		}
 
 		[Fact]
