@@ -11,7 +11,7 @@ namespace ObdeDex.Component
 	public static class Function
 	{
 		private static readonly Regex dangerTags = new Regex(@"<(script|style|iframe|frame|frameset|object|embed|applet|meta|link|base)\b[^>]*>([\s\S]*?</\1\s*>)?|</?(script|style|iframe|frame|frameset|object|embed|applet|meta|link|base)\b[^>]*>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-		private static readonly Regex dangerAttributes = new Regex(@"\s(on\w+|style)\s*=\s*(""[^""]*""|'[^']*'|[^\s>]*)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+		private static readonly Regex dangerAttributes = new Regex(@"\s(on\w+)\s*=\s*(""[^""]*""|'[^']*'|[^\s>]*)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 		private static readonly Regex scriptUrls = new Regex(@"(href|src)\s*=\s*([""']?)\s*(javascript|vbscript|data):", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
 		/// <summary>

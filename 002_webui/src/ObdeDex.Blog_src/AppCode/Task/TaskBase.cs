@@ -30,9 +30,7 @@ namespace ObdeDex.Blog.Task
 		public virtual void GetObjectData(SerializationInfo info, StreamingContext context)
 		{
 			// Mono's Request.Form copies carry a comparer that can't be serialized
-			NameValueCollection copy = new NameValueCollection(StringComparer.OrdinalIgnoreCase);
-			copy.Add(Params);
-			info.AddValue("params", copy);
+			info.AddValue("params", new NameValueCollection(StringComparer.OrdinalIgnoreCase) { Params });
 		}
 	}
 	#endregion
