@@ -108,6 +108,7 @@ namespace ObdeDex.Blog.Tests
 			Assert.Equal("0", Comment(id, "abcd", "a", "", "before restart"));
 			File.SetLastWriteTime(site.Data("web.config"), DateTime.Now);
 			Site.Eventually(() => File.Exists(site.Data("task.bin")));
+			System.Threading.Thread.Sleep(1000); // a request while the old application unloads can hang on this host
 
 			site.Login();
 			Assert.Equal("0", Comment(id, "abcd", "a", "", "after restart"));
