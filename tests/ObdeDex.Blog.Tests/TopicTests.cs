@@ -59,22 +59,28 @@ namespace ObdeDex.Blog.Tests
 				try { listener.Start(); }
 				catch (HttpListenerException) { listener = null; }
 			}
-			var received = listener.GetContextAsync();
 			string summary = new string('x', 300);
-			var post = System.Threading.Tasks.Task.Run(() => site.PostTopic("Pinged", "", summary: summary, quote: $"http://127.0.0.1:{port}/tb"));
+			// each ping's connection to the receiver is let go, so the third one gets through too
+			for (int n = 1; n <= 3; n++)
+			{
+				var received = listener.GetContextAsync();
+				var post = System.Threading.Tasks.Task.Run(() => site.PostTopic("Pinged", "", summary: summary, quote: $"http://127.0.0.1:{port}/tb"));
 
-			HttpListenerContext context = received.Result;
-			NameValueCollection form = HttpUtility.ParseQueryString(new System.IO.StreamReader(context.Request.InputStream).ReadToEnd());
-			context.Response.Close();
-			string id = post.Result;
+				Assert.True(received.Wait(20000), "ping " + n + " arrives");
+				HttpListenerContext context = received.Result;
+				NameValueCollection form = HttpUtility.ParseQueryString(new System.IO.StreamReader(context.Request.InputStream).ReadToEnd());
+				context.Response.Close();
+				Assert.True(post.Wait(20000), "post " + n + " answers");
+				string id = post.Result;
+
+				Assert.Equal("POST", context.Request.HttpMethod);
+				Assert.Equal($"http://127.0.0.1:{site.Port}/topic/{id}/", form["url"]);
+				Assert.Equal("Pinged", form["title"]);
+				Assert.Equal("admin", form["blog_name"]);
+				Assert.Equal(255, form["excerpt"].Length);
+				Assert.EndsWith("...", form["excerpt"]);
+			}
 			listener.Stop();
-
-			Assert.Equal("POST", context.Request.HttpMethod);
-			Assert.Equal($"http://127.0.0.1:{site.Port}/topic/{id}/", form["url"]);
-			Assert.Equal("Pinged", form["title"]);
-			Assert.Equal("admin", form["blog_name"]);
-			Assert.Equal(255, form["excerpt"].Length);
-			Assert.EndsWith("...", form["excerpt"]);
 		}
 
 		[Fact]

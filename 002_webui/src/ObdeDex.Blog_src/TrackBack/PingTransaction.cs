@@ -260,6 +260,14 @@ namespace ObdeDex.Blog.TrackBack
 					}
 				}
 			}
+			else
+			{
+				try
+				{
+					ping.request.EndGetResponse(ar).Close();
+				}
+				catch { }
+			}
 
 			manualResetEvent.Set();
 		}
