@@ -46,15 +46,15 @@ namespace ObdeDex.Blog
 						RemoveCollection(dom , context.Request.Form["idx"]);
 						break;
 					case "3":// Add item
-						dom.Load( collectionPath = Path.Combine(AppPath.PhysicalPath , context.Request.Form["collection"]) );
+						dom.Load( collectionPath = Path.Combine(AppPath.PhysicalPath , "collection" , Path.GetFileName(context.Request.Form["collection"])) );
 						AddItem(dom , context.Request.Form["title"] , context.Request.Form["href"] , context.Request.Form["describe"]);
 						break;
 					case "4":// Change item
-						dom.Load( collectionPath = Path.Combine(AppPath.PhysicalPath , context.Request.Form["collection"]) );
+						dom.Load( collectionPath = Path.Combine(AppPath.PhysicalPath , "collection" , Path.GetFileName(context.Request.Form["collection"])) );
 						ChangeItem(dom , context.Request.Form["item"] , context.Request.Form["title"] , context.Request.Form["href"] , context.Request.Form["describe"]);
 						break;
 					case "5":// Delete item
-						dom.Load( collectionPath = Path.Combine(AppPath.PhysicalPath , context.Request.Form["collection"]) );
+						dom.Load( collectionPath = Path.Combine(AppPath.PhysicalPath , "collection" , Path.GetFileName(context.Request.Form["collection"])) );
 						DeleteItem(dom, context.Request.Form["item"]);
 						break;
 					default:break;

@@ -47,7 +47,7 @@ namespace ObdeDex.Blog.Uploader
                 string photo=Path.GetFileName(photos[i]);
                 XmlElement element = doc.CreateElement("img");
                 element.SetAttribute("src", HttpUtility.UrlEncode(photo).Replace("+","%20"));
-                element.SetAttribute("alt",photo.Substring(0,photo.LastIndexOf('.')));
+                element.SetAttribute("alt",Path.GetFileNameWithoutExtension(photo));
                 node.AppendChild(element);
             }
             doc.Save(configPath);

@@ -31,7 +31,7 @@ namespace ObdeDex.Blog.Uploader
 
         public bool IsReusable => true;
 
-        private static bool IsUnderFolder(string baseFolder, string path)
+        internal static bool IsUnderFolder(string baseFolder, string path)
         {
             string root = Path.GetFullPath(string.IsNullOrEmpty(baseFolder) ? "." : baseFolder);
             if (!root.EndsWith(Path.DirectorySeparatorChar.ToString()))

@@ -16,7 +16,7 @@ namespace ObdeDex.Blog.Uploader
 			if (_blogCook != null && _blogCook.Authenticate())
 			{
 				//不准上传jpeg
-				filename = Regex.Replace(filename, @".jpeg\s*$", ".jpg", RegexOptions.IgnoreCase);
+				filename = Regex.Replace(filename, @"\.jpeg\s*$", ".jpg", RegexOptions.IgnoreCase);
 
 				string uploadPath = HttpContext.Current.Request.QueryString["uploadPath"].Replace("../", "");
 
@@ -29,7 +29,7 @@ namespace ObdeDex.Blog.Uploader
 					filename = Component.Function.StringCut(filename, 40).TrimEnd('.') + ext;
 				}
 
-				Regex imgExt = new Regex(@".(jpg|gif|png|bmp)\s*$", RegexOptions.IgnoreCase);
+				Regex imgExt = new Regex(@"\.(jpg|gif|png|bmp)\s*$", RegexOptions.IgnoreCase);
 
 				if (string.Compare(requestPath, "photo/", true) == 0 && !imgExt.IsMatch(filename))
 				{
@@ -42,6 +42,10 @@ namespace ObdeDex.Blog.Uploader
 				}
 
 				string physicalPath = Path.Combine(AppPath.PhysicalPath, requestPath);
+				if (!DeleteFileHandler.IsUnderFolder(AppPath.PhysicalPath, physicalPath))
+				{
+					throw new HttpRequestValidationException(StringResource.GetField("unkownexception"));
+				}
 				if (!Directory.Exists(physicalPath))
 				{
 					Directory.CreateDirectory(physicalPath);
