@@ -19,7 +19,7 @@ namespace ObdeDex.Blog
 
 		public void ProcessRequest(HttpContext context)
 		{
-			if(context.Request.Form["leave"].Length > 0)
+			if(!string.IsNullOrEmpty(context.Request.Form["leave"]))
 			{
 				Ticket ticket = Ticket.Get("ticket");
 				if(ticket != null && ticket.Authenticate())

@@ -25,12 +25,13 @@ namespace ObdeDex.Blog
                 context.Request.Cookies["comment"] != null &&
                 MD5.Encrypt(crcode.ToUpper()) == context.Request.Cookies["comment"].Value)
             {
-                if (nvc["sign"].Trim().Length < 1)
+                context.Response.Cookies["comment"].Expires = DateTime.Now.AddYears(-1);
+                if ((nvc["sign"] ?? "").Trim().Length < 1)
                 {
                     nvc.Set("sign", StringResource.GetField("anonymous"));
                 }
 
-                if (!Regex.IsMatch(nvc["site"].Trim(),"^https?://.+\\.\\w{2,}.*",RegexOptions.IgnoreCase))
+                if (!Regex.IsMatch((nvc["site"] ?? "").Trim(),"^https?://.+\\.\\w{2,}.*",RegexOptions.IgnoreCase))
                 {
                     nvc.Set("site", "");
                 }

@@ -437,12 +437,13 @@ namespace ObdeDex.Blog
             HttpCookie cookie = context.Request.Cookies["comment"];
             if (verifyCodeEncryption != null && cookie != null && ObdeDex.Component.Cryptography.MD5.Encrypt(verifyCodeEncryption.ToUpper()) == cookie.Value)
 			{
-				if (form["sign"].Trim().Length < 1)
+				context.Response.Cookies["comment"].Expires = DateTime.Now.AddYears(-1);
+				if ((form["sign"] ?? "").Trim().Length < 1)
 				{
 					form.Set("sign", StringResource.GetField("anonymous"));
 				}
 
-                if (!Regex.IsMatch(form["site"].Trim(), "^https?://.+\\.\\w{2,}.*", RegexOptions.IgnoreCase))
+                if (!Regex.IsMatch((form["site"] ?? "").Trim(), "^https?://.+\\.\\w{2,}.*", RegexOptions.IgnoreCase))
                 {
                     form.Set("site", "");
                 }
