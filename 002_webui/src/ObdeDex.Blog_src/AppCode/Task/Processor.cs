@@ -68,8 +68,11 @@ namespace ObdeDex.Blog.Task
 			public int Assign(TaskBase task)
 			{
 				Start();
-				queue.Enqueue(task);
-				return queue.Count;
+				lock (queue)
+				{
+					queue.Enqueue(task);
+					return queue.Count;
+				}
 			}
 
 			~Worker()
@@ -83,8 +86,18 @@ namespace ObdeDex.Blog.Task
 				{
 					while (queue.Count > 0)
 					{
-						TaskBase task = queue.Dequeue();
-						task.Execute();
+						TaskBase task;
+						lock (queue)
+						{
+							task = queue.Dequeue();
+						}
+						try
+						{
+							task.Execute();
+						}
+						catch
+						{
+						}
 					}
 					Thread.Sleep(100);
 				}
@@ -92,6 +105,7 @@ namespace ObdeDex.Blog.Task
 		}
 		#endregion
 		private static Worker worker;
+		private static readonly object sync = new object();
 
 		/// <summary>
 		/// Assign one task to the queue. 
@@ -100,19 +114,25 @@ namespace ObdeDex.Blog.Task
 		/// <returns></returns>
 		public static int Assign(TaskBase task)
 		{
-			if (worker == null)
+			lock (sync)
 			{
-				worker = new Worker();
-				worker.Start();
+				if (worker == null)
+				{
+					worker = new Worker();
+					worker.Start();
+				}
+				return worker.Assign(task);
 			}
-			return worker.Assign(task);
 		}
 
 		public static void Stop()
 		{
-			if (worker != null)
+			lock (sync)
 			{
-				worker.Stop();
+				if (worker != null)
+				{
+					worker.Stop();
+				}
 			}
 		}
 	}
