@@ -32,7 +32,7 @@ namespace ObdeDex.Blog.Topic
         public abstract void ProcessRequest(HttpContext context);
         public virtual bool IsReusable
         {
-            get { return true; }
+            get { return false; }
         }
 
         private int MAX_SUMMARY_LEN = 1000;
@@ -154,12 +154,12 @@ namespace ObdeDex.Blog.Topic
 
             if (string.IsNullOrEmpty(nvc["hometop"]))
             {
-                nvc.Add("hometop", "false");
+                nvc.Set("hometop", "false");
             }
 
             if (string.IsNullOrEmpty(nvc["sorttop"]))
             {
-                nvc.Add("sorttop", "false");
+                nvc.Set("sorttop", "false");
             }
 
             string ts = Regex.Replace(nvc["tags"], @"[^\w|\s|,]", "").Trim();
