@@ -76,7 +76,7 @@ namespace ObdeDex.Blog.Topic
                             }
                         }
                         xtw.WriteStartElement("p");
-                        xtw.WriteCData(nvc["content"]);
+                        xtw.WriteString(nvc["content"]);
                         xtw.WriteEndElement();
                         xtw.WriteEndElement();
 

@@ -59,11 +59,11 @@ namespace ObdeDex.Blog
 					xmlwriter.WriteEndElement();
 
 					xmlwriter.WriteStartElement("pubDate");
-					xmlwriter.WriteString( DateTime.Now.Date.ToString("r") );
+					xmlwriter.WriteString( DateTime.Now.Date.ToUniversalTime().ToString("r") );
 					xmlwriter.WriteEndElement();
 
 					xmlwriter.WriteStartElement("lastBuildDate");
-					xmlwriter.WriteString( DateTime.Now.Date.ToString("r") );
+					xmlwriter.WriteString( DateTime.Now.Date.ToUniversalTime().ToString("r") );
 					xmlwriter.WriteEndElement();
 
 					xmlwriter.WriteStartElement("docs");
@@ -101,7 +101,7 @@ namespace ObdeDex.Blog
 						xmlwriter.WriteStartElement( "item" );
 
 						xmlwriter.WriteStartElement( "title" );
-						xmlwriter.WriteCData( reader.GetString(0) );
+						xmlwriter.WriteString( reader.GetString(0) );
 						xmlwriter.WriteEndElement();
 
 						xmlwriter.WriteStartElement( "link" );
@@ -109,7 +109,7 @@ namespace ObdeDex.Blog
 						xmlwriter.WriteEndElement();
 
 						xmlwriter.WriteStartElement("description");
-						xmlwriter.WriteCData( Regex.Replace( Regex.Replace(Regex.Replace(reader.GetString(2), @"\n", "<br/>", RegexOptions.IgnoreCase), @"\s", "&nbsp;"), @"\[img\]([^\[]*)\[/img\]", ReplaceImage ) );
+						xmlwriter.WriteString( Regex.Replace( Regex.Replace(Regex.Replace(reader.GetString(2), @"\n", "<br/>", RegexOptions.IgnoreCase), @"\s", "&nbsp;"), @"\[img\]([^\[]*)\[/img\]", ReplaceImage ) );
 						xmlwriter.WriteEndElement();
 						
 						xmlwriter.WriteStartElement("author");
@@ -121,11 +121,11 @@ namespace ObdeDex.Blog
 						xmlwriter.WriteEndElement();
 
 						xmlwriter.WriteStartElement("pubDate");
-						xmlwriter.WriteString( reader.GetDateTime(4).ToString("r") );
+						xmlwriter.WriteString( reader.GetDateTime(4).ToUniversalTime().ToString("r") );
 						xmlwriter.WriteEndElement();
 
 						xmlwriter.WriteStartElement("dcterms:modified");
-						xmlwriter.WriteString( reader.GetDateTime(4).ToString("r") );
+						xmlwriter.WriteString( reader.GetDateTime(4).ToUniversalTime().ToString("r") );
 						xmlwriter.WriteEndElement();
 
 						xmlwriter.WriteEndElement();

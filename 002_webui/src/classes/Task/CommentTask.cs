@@ -69,7 +69,7 @@ namespace ObdeDex.Blog.Task
 			a.SetAttribute("name", Params["sign"]);
 			a.SetAttribute("site", Params["site"]);
 			a.SetAttribute("href", $"topic/{Params["id"]}/{file}.xml");
-			a.AppendChild(xmlDoc.CreateCDataSection(Function.StringCut(Params["content"], 64)));
+			a.InnerText = Function.StringCut(Params["content"], 64);
 			
 			body = xmlDoc.DocumentElement.SelectSingleNode("body");
 			body.AppendChild(a);

@@ -33,7 +33,7 @@ namespace ObdeDex.Blog.Task
 			XmlElement leave = doc.CreateElement("a");
 			leave.SetAttribute("name", Params["sign"]);
 			leave.SetAttribute("href", Params["site"]);
-			leave.AppendChild(doc.CreateCDataSection(Component.Function.StringCut(Params["content"], 64)));
+			leave.InnerText = Component.Function.StringCut(Params["content"], 64);
             
 			XmlNode body = doc.DocumentElement.SelectSingleNode("body");
 			body.AppendChild(leave);

@@ -57,49 +57,55 @@ namespace ObdeDex.Blog.Topic
 							}
 
 							XmlTextWriter writer = new XmlTextWriter(File.Create(path + "\\main.xml"), context.Response.ContentEncoding);
-							writer.WriteStartDocument();
-							writer.WriteProcessingInstruction("xml-stylesheet", @"type='text/xsl' href='/ui/common/topic.xsl'");
-							writer.WriteStartElement("html");
-							writer.WriteAttributeString("nocomment", string.IsNullOrEmpty(form["nocomment"]) ? "0" : "1");
-							writer.WriteStartElement("head");
-							writer.WriteStartElement("meta");
-							writer.WriteAttributeString("http-equiv", "Content-Type");
-							writer.WriteAttributeString("content", "text/html; charset=" + context.Response.ContentEncoding.WebName);
-							writer.WriteEndElement();
-							writer.WriteStartElement("title");
-							writer.WriteString(title);
-							writer.WriteEndElement();
-							writer.WriteStartElement("meta");
-							writer.WriteAttributeString("id", topic);
-							writer.WriteAttributeString("name", "author");
-							writer.WriteAttributeString("content", UserName);
-							writer.WriteEndElement();
-							writer.WriteStartElement("meta");
-							writer.WriteAttributeString("name", "keywords");
-							writer.WriteAttributeString("content", form["tags"]);
-							writer.WriteEndElement();
-							writer.WriteEndElement();
-							writer.WriteStartElement("body");
-
-							for (int i = 0; i < tagids.Length; i++)
+							try
 							{
-								if (tagids[i] != "0")
-								{
-									writer.WriteStartElement("a");
-									writer.WriteAttributeString("href", "../../tag/" + tagids[i] + ".aspx");
-									writer.WriteString(tags[i]);
-									writer.WriteEndElement();
-								}
-							}
+								writer.WriteStartDocument();
+								writer.WriteProcessingInstruction("xml-stylesheet", @"type='text/xsl' href='/ui/common/topic.xsl'");
+								writer.WriteStartElement("html");
+								writer.WriteAttributeString("nocomment", string.IsNullOrEmpty(form["nocomment"]) ? "0" : "1");
+								writer.WriteStartElement("head");
+								writer.WriteStartElement("meta");
+								writer.WriteAttributeString("http-equiv", "Content-Type");
+								writer.WriteAttributeString("content", "text/html; charset=" + context.Response.ContentEncoding.WebName);
+								writer.WriteEndElement();
+								writer.WriteStartElement("title");
+								writer.WriteString(title);
+								writer.WriteEndElement();
+								writer.WriteStartElement("meta");
+								writer.WriteAttributeString("id", topic);
+								writer.WriteAttributeString("name", "author");
+								writer.WriteAttributeString("content", UserName);
+								writer.WriteEndElement();
+								writer.WriteStartElement("meta");
+								writer.WriteAttributeString("name", "keywords");
+								writer.WriteAttributeString("content", form["tags"]);
+								writer.WriteEndElement();
+								writer.WriteEndElement();
+								writer.WriteStartElement("body");
 
-							writer.WriteStartElement("p");
-							writer.WriteCData(form["content"]);
-							writer.WriteEndElement();
-							writer.WriteEndElement();
-							writer.WriteEndElement();
-							writer.WriteEndDocument();
-							writer.Flush();
-							writer.Close();
+								for (int i = 0; i < tagids.Length; i++)
+								{
+									if (tagids[i] != "0")
+									{
+										writer.WriteStartElement("a");
+										writer.WriteAttributeString("href", "../../tag/" + tagids[i] + ".aspx");
+										writer.WriteString(tags[i]);
+										writer.WriteEndElement();
+									}
+								}
+
+								writer.WriteStartElement("p");
+								writer.WriteString(form["content"]);
+								writer.WriteEndElement();
+								writer.WriteEndElement();
+								writer.WriteEndElement();
+								writer.WriteEndDocument();
+								writer.Flush();
+							}
+							finally
+							{
+								writer.Close();
+							}
 
 
 
