@@ -18,6 +18,7 @@ namespace ObdeDex.Blog
 		/// 必需的设计器变量。
 		/// </summary>
 		private System.ComponentModel.IContainer components = null;
+		private static readonly object logLock = new object();
 
 		public Global()
 		{
@@ -114,16 +115,19 @@ namespace ObdeDex.Blog
 				}
 				
 				string logFile = string.Format("{0}.log", DateTime.Now.ToString("yyyyMMdd"));
-				FileStream fs = new FileStream(dir + logFile, FileMode.Append);
-				
-				try
+				lock (logLock)
 				{
-					fs.Write(buff, 0, buff.Length);
-					Function.ClientAlert( except.Message );
-				}
-				finally
-				{
-					fs.Close();
+					FileStream fs = new FileStream(dir + logFile, FileMode.Append);
+					
+					try
+					{
+						fs.Write(buff, 0, buff.Length);
+						Function.ClientAlert( except.Message );
+					}
+					finally
+					{
+						fs.Close();
+					}
 				}
 			}
 

@@ -156,6 +156,11 @@ namespace ObdeDex.Blog
 				if ( index == cover )
 				{
 					node.Attributes["cover"].Value = "0";
+					cover = 0;
+				}
+				else if ( index < cover )
+				{
+					node.Attributes["cover"].Value = (--cover).ToString();
 				}
 				File.Delete(Path.Combine(photoRoot,path));
 				File.Delete(Path.Combine(photoRoot,"Thumb/"+path));
@@ -178,6 +183,11 @@ namespace ObdeDex.Blog
 				if ( index == cover )
 				{
 					node.Attributes["cover"].Value = "0";
+					cover = 0;
+				}
+				else if ( index < cover )
+				{
+					node.Attributes["cover"].Value = (--cover).ToString();
 				}
 			}
 		}

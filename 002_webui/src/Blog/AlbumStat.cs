@@ -22,7 +22,8 @@ namespace ObdeDex.Blog
             dam.BuildParameters("albumstat", context.Request.QueryString);
             XmlTextWriter xtw = new XmlTextWriter(context.Response.OutputStream, context.Response.ContentEncoding);
             xtw.WriteStartDocument();
-            dam.ExecuteXmlTextWriter(xtw);
+            try { dam.ExecuteXmlTextWriter(xtw); }
+            catch { dam.Dispose(); throw; }
 
             dam.Reset();
             dam.BuildParameters("upalbumview", context.Request.QueryString);

@@ -31,30 +31,32 @@ namespace ObdeDex.Blog
 			context.Response.ContentType = "text/xml";
 
 			DBAM dbAM = new DBAM();
-			dbAM.BuildParameters("topiccount", querys);
-
-			DbDataReader reader = dbAM.ExecuteReader();
-			
-			reader.Read();
-			c = reader.GetInt32(0);
-			reader.Close();
-			
-			querys.Add( "c", c.ToString() );
-		
-			if ( (int)Math.Ceiling((decimal)c/(decimal)sz) == p && c % sz > 0 )
-			{
-				_sz = c % sz;
-			}
-
-			dbAM.Reset();
-			dbAM.BuildParameters("topiclist", querys);
-			dbAM.CommandText = String.Format(dbAM.CommandText, _sz.ToString(), (sz*p).ToString());
-
-			XmlTextWriter xmlwriter = new XmlTextWriter(context.Response.OutputStream, context.Response.ContentEncoding );
-
-			xmlwriter.WriteStartDocument();
+			XmlTextWriter xmlwriter;
 
 			try {
+				dbAM.BuildParameters("topiccount", querys);
+
+				DbDataReader reader = dbAM.ExecuteReader();
+				
+				reader.Read();
+				c = reader.GetInt32(0);
+				reader.Close();
+				
+				querys.Add( "c", c.ToString() );
+			
+				if ( (int)Math.Ceiling((decimal)c/(decimal)sz) == p && c % sz > 0 )
+				{
+					_sz = c % sz;
+				}
+
+				dbAM.Reset();
+				dbAM.BuildParameters("topiclist", querys);
+				dbAM.CommandText = String.Format(dbAM.CommandText, _sz.ToString(), (sz*p).ToString());
+
+				xmlwriter = new XmlTextWriter(context.Response.OutputStream, context.Response.ContentEncoding );
+
+				xmlwriter.WriteStartDocument();
+
 				dbAM.ExecuteXmlTextWriter( xmlwriter, querys );
 			} finally {
 				dbAM.Dispose();

@@ -45,9 +45,9 @@ namespace ObdeDex.Blog
 				int.TryParse(query["p"], out page);
 			}
 
-			if (!string.IsNullOrEmpty(query["sz"]))
+			if (!string.IsNullOrEmpty(query["sz"]) && (!int.TryParse(query["sz"], out pageSize) || pageSize < 1))
 			{
-				int.TryParse(query["sz"], out pageSize);
+				pageSize = 40;
 			}
 
 			context.Response.Expires = 120;

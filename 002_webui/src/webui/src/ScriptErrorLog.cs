@@ -11,6 +11,8 @@ namespace ObdeDex.Blog
 	/// </summary>
 	public class ScriptErrorLog : IHttpHandler
 	{
+		private static readonly object logLock = new object();
+
 		#region IHttpHandler 成员
 
 		public bool IsReusable
@@ -27,14 +29,17 @@ namespace ObdeDex.Blog
 				Directory.CreateDirectory(path);
 			}
 
-			FileStream sr = new FileStream(path + string.Format("{0}.log", System.DateTime.Now.ToString("yyyyMMdd")), FileMode.Append, FileAccess.Write, FileShare.Write);
-			try
+			lock (logLock)
 			{
-				sr.Write(context.Request.BinaryRead(context.Request.TotalBytes), 0, context.Request.TotalBytes);
-			}
-			finally
-			{
-				sr.Close();
+				FileStream sr = new FileStream(path + string.Format("{0}.log", System.DateTime.Now.ToString("yyyyMMdd")), FileMode.Append, FileAccess.Write, FileShare.Write);
+				try
+				{
+					sr.Write(context.Request.BinaryRead(context.Request.TotalBytes), 0, context.Request.TotalBytes);
+				}
+				finally
+				{
+					sr.Close();
+				}
 			}
 		}
 

@@ -9,6 +9,8 @@ namespace ObdeDex.Blog
 {
 	public class SetSort : IHttpHandler
 	{
+		private static readonly object sync = new object();
+
 		#region IHttpHandler 成员
 
 		public bool IsReusable
@@ -26,34 +28,37 @@ namespace ObdeDex.Blog
 
 				string path = Path.Combine(AppPath.PhysicalPath, "mysort.xml");
 
-				XmlDocument sortDom = new XmlDocument();
-				sortDom.Load(path);
-
-				switch (form["active"])
+				lock (sync)
 				{
-					case "0":
-						context.Response.Write(Add(sortDom, form["name"]));
-						break;
-					case "1":
-                        Rename(sortDom, form["sort"], form["name"]);
-						break;
-					case "2":
-                        Remove(sortDom, form["sort"]);
-                        form.Add("u", ticket.UserData);
-                        ObdeDex.Component.DataFactory.DBAM oAM = new ObdeDex.Component.DataFactory.DBAM();
-						oAM.BuildParameters("deletesort", form);
-						try
-						{
-                            oAM.Execute();
-						}
-						finally
-						{
-							oAM.Dispose();
-						}
-                        break;
-				}
+					XmlDocument sortDom = new XmlDocument();
+					sortDom.Load(path);
 
-				sortDom.Save(path);
+					switch (form["active"])
+					{
+						case "0":
+							context.Response.Write(Add(sortDom, form["name"]));
+							break;
+						case "1":
+                            Rename(sortDom, form["sort"], form["name"]);
+							break;
+						case "2":
+                            Remove(sortDom, form["sort"]);
+                            form.Add("u", ticket.UserData);
+                            ObdeDex.Component.DataFactory.DBAM oAM = new ObdeDex.Component.DataFactory.DBAM();
+							oAM.BuildParameters("deletesort", form);
+							try
+							{
+                                oAM.Execute();
+							}
+							finally
+							{
+								oAM.Dispose();
+							}
+                            break;
+					}
+
+					sortDom.Save(path);
+				}
 			}
 			else
 			{
