@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Xml;
 using Xunit;
 
@@ -25,7 +26,9 @@ namespace ObdeDex.Blog.Tests
 			Assert.Equal("0", CommentCount());
 
 			Assert.Equal("0", Comment(id, "abcd", " ", "javascript:alert(1)", "first"));
-			Assert.Equal("0", Comment(id, "ABCD", "bob", "HTTP://Bob.Example.com", "second"));
+			HttpResponseMessage solved = site.Send("PostComment.ashx", Site.Code("comment", "abcd"), "id", id, "crcode", "ABCD", "sign", "bob", "site", "HTTP://Bob.Example.com", "content", "second ]]>");
+			Assert.Equal("0", solved.Content.ReadAsStringAsync().Result);
+			Assert.Matches("^comment=;.*expires=", solved.Headers.GetValues("Set-Cookie").Single()); // a solved code counts once
 			for (int i = 3; i <= 31; i++)
 			{
 				Assert.Equal("0", Comment(id, "abcd", "c", "", "comment " + i));
@@ -53,6 +56,7 @@ namespace ObdeDex.Blog.Tests
 			string id = site.PostTopic("Comment to delete", "");
 			Comment(id, "abcd", "a", "", "keep");
 			Comment(id, "abcd", "b", "", "remove");
+			Assert.Equal("", site.Owner("DeleteComment.ashx", "id", id, "page", "9", "idx", "0")); // its task fails; the queue goes on
 			Assert.Contains("alert('身份验证失败", site.Get("DeleteComment.ashx", null, "id", id, "page", "1", "idx", "1"));
 			Assert.Equal("", site.Owner("DeleteComment.ashx", "id", id, "page", "1", "idx", "1"));
 
@@ -78,9 +82,11 @@ namespace ObdeDex.Blog.Tests
 		[Fact]
 		public void GuestbookTakesReadsAndDeletesMessages()
 		{
-			string shown = Site.Unique("shown"), hidden = Site.Unique("hidden");
+			string shown = Site.Unique("shown") + "]]>", hidden = Site.Unique("hidden");
 			Assert.Equal("3", Leave("qx", "wrong code", "true"));
-			Assert.Equal("0", Leave("qq", shown, "true"));
+			HttpResponseMessage used = site.Send("PostLeave.ashx", Site.Code("leave", "qq"), "crcode", "qq", "sign", "ann", "site", "https://ann.example.org", "content", shown, "public", "true");
+			Assert.Equal("0", used.Content.ReadAsStringAsync().Result);
+			Assert.Matches("^leave=;.*expires=", used.Headers.GetValues("Set-Cookie").Single());
 			Assert.Equal("0", Leave("Qq", hidden, "false"));
 
 			Site.Eventually(() => site.XmlFile("lastleave.xml").SelectSingleNode($"html/body/a[.='{shown}']") != null);

@@ -20,7 +20,7 @@ namespace ObdeDex.Blog.Tests
 		public void PostMakesTheRowTagsTopicFileAndStore()
 		{
 			string a = Site.Unique("a"), b = Site.Unique("b");
-			string id = site.PostTopic("Posted topic", a + ", " + b);
+			string id = site.PostTopic("Posted topic", a + ", " + b, content: "<p>a[b[0]]>c</p>");
 
 			XmlDocument detail = site.Xml("TopicDetail.ashx", null, "topic", id);
 			Assert.Equal("Posted topic", detail.SelectSingleNode("root/row/@title").Value);
@@ -31,6 +31,7 @@ namespace ObdeDex.Blog.Tests
 			XmlDocument main = site.Xml("topic/" + id + "/");
 			Assert.Equal("Posted topic", main.SelectSingleNode("html/head/title").InnerText);
 			Assert.Equal("../../" + tagHref, main.SelectSingleNode($"html/body/a[.='{a}']/@href").Value);
+			Assert.Equal("<p>a[b[0]]>c</p>", main.SelectSingleNode("html/body/p").InnerText);
 
 			XmlElement month = (XmlElement)site.XmlFile("store.xml").SelectSingleNode($"//a[@id='{DateTime.Now.Year}' and @name='{DateTime.Now.Month}']");
 			Assert.Equal('1', month.GetAttribute("index")[DateTime.Now.Day - 1]);
@@ -88,12 +89,13 @@ namespace ObdeDex.Blog.Tests
 		{
 			string a = Site.Unique("a"), b = Site.Unique("b"), c = Site.Unique("c");
 			string id = site.PostTopic("Before edit", a + " " + b);
-			Assert.Equal("", site.Owner("EditTopic.ashx", "topic", id, "title", "After edit", "content", "<p>New text</p>", "tags", b + " " + c, "summary", "", "public", "true", "publiced", "true", "quote", ""));
+			Assert.Equal("", site.Owner("EditTopic.ashx", "topic", id, "title", "After edit", "content", "<p>New ]]> text</p>", "tags", b + " " + c, "summary", "", "public", "true", "publiced", "true", "quote", ""));
 
 			XmlDocument detail = site.Xml("TopicDetail.ashx", null, "topic", id);
 			Assert.Equal("After edit", detail.SelectSingleNode("root/row/@title").Value);
-			Assert.Equal("New text", detail.SelectSingleNode("root/row/@summary").Value);
+			Assert.Equal("New ]]> text", detail.SelectSingleNode("root/row/@summary").Value);
 			Assert.Equal("After edit", site.Xml("topic/" + id + "/").SelectSingleNode("html/head/title").InnerText);
+			Assert.Equal("New ]]> text", site.Xml("Rss.ashx").SelectSingleNode($"//item[link='http://127.0.0.1:{site.Port}/topic/{id}/']/description").InnerText.Replace("&nbsp;", " "));
 			Assert.Equal(new[] { "0", "1", "1" }, new[] { TagCount(a), TagCount(b), TagCount(c) });
 		}
 
