@@ -35,7 +35,7 @@ namespace ObdeDex.Blog.Tests
 			}
 			Assert.Equal("31", CommentCount());
 
-			Site.Eventually(() => File.Exists(site.Data($"topic/{id}/2.xml")));
+			Site.Eventually(() => site.XmlFile("comment.xml").SelectSingleNode("html/body/a[last()]").InnerText == "comment 31"); // the last task's last write
 			XmlNodeList first = site.XmlFile($"topic/{id}/1.xml").SelectNodes("html/body/a");
 			Assert.Equal(30, first.Count);
 			Assert.Equal(new[] { "匿名", "", "first" }, new[] { first[0].Attributes["name"].Value, first[0].Attributes["href"].Value, first[0].InnerText });
