@@ -44,11 +44,3 @@ namespace ObdeDex.Component.Cryptography
 		}
 	}
 }
-
-namespace ObdeDex.Component.ADO
-{
-	// Processor.cs names this namespace; nothing in it is called.
-	internal static class Namespace
-	{
-	}
-}

@@ -5,7 +5,6 @@ using System.Data.Common;
 using System.Data.SqlClient;
 using System.Web;
 using System.Web.Caching;
-using ObdeDex.Component.ADO;
 using ObdeDex.Component;
 
 namespace ObdeDex.Blog.Task
