@@ -75,12 +75,12 @@ namespace ObdeDex.Blog
 			
 		}
 
-		protected void Applcation_PreSendRequestHeaders(Object sender, EventArgs e)
+		protected void Application_PreSendRequestHeaders(Object sender, EventArgs e)
 		{
 			
 		}
 
-		protected void Application_PreSendContent(Object sender, EventArgs e)
+		protected void Application_PreSendRequestContent(Object sender, EventArgs e)
 		{
 		
 		}
