@@ -23,9 +23,9 @@ namespace ObdeDex.Blog
 		{
 			NameValueCollection form = new NameValueCollection(context.Request.Form);
 
-			Component.Security.Ticket _blogCook = ObdeDex.Component.Security.Ticket.Get("ticket");
+			Component.Security.Ticket ticket = ObdeDex.Component.Security.Ticket.Get("ticket");
 
-			if (_blogCook != null && _blogCook.Authenticate())
+			if (ticket != null && ticket.Authenticate())
 			{
 				string path = Path.Combine(AppPath.PhysicalPath, "topic\\" + form["id"] + "\\trackback.xml");
 

@@ -56,7 +56,7 @@ namespace ObdeDex.Blog
 
 				while ( reader.Read() )
 				{
-					string vc = reader.GetValue(0).ToString();
+					string topic = reader.GetValue(0).ToString();
 
 					int c = Convert.ToInt32(reader.GetValue(4));
 					int t = Convert.ToInt32(reader.GetValue(5));
@@ -68,20 +68,20 @@ namespace ObdeDex.Blog
 					xmlwriter.WriteAttributeString("l", reader.GetDateTime(6).ToString(StringResource.GetField("datetimeformat")));
 
 					xmlwriter.WriteStartElement("a");
-					xmlwriter.WriteAttributeString("href", host + vc + "/");
+					xmlwriter.WriteAttributeString("href", host + topic + "/");
 					xmlwriter.WriteString(reader.GetString(1));
 					xmlwriter.WriteEndElement();
 
 					if ( c > 0 ) {
 						xmlwriter.WriteStartElement("a");
-						xmlwriter.WriteAttributeString("href", host + vc + "/" + ((int)Math.Ceiling(c/30f)).ToString() + ".xml");
+						xmlwriter.WriteAttributeString("href", host + topic + "/" + ((int)Math.Ceiling(c/30f)).ToString() + ".xml");
 						xmlwriter.WriteString("comment");
 						xmlwriter.WriteEndElement();
 					}
 
 					if ( t > 0 ) {
 						xmlwriter.WriteStartElement("a");
-						xmlwriter.WriteAttributeString("href", host + vc + "/trackback.xml");
+						xmlwriter.WriteAttributeString("href", host + topic + "/trackback.xml");
 						xmlwriter.WriteString("trackback");
 						xmlwriter.WriteEndElement();
 					}

@@ -70,20 +70,20 @@ namespace ObdeDex.Blog
 		/// <summary>
 		/// Add collection
 		/// </summary>
-		/// <param name="collctionDom"></param>
+		/// <param name="collectionDom"></param>
 		/// <param name="name"></param>
 		/// <returns></returns>
-		private string AddCollection(XmlDocument collctionDom , string name)
+		private string AddCollection(XmlDocument collectionDom , string name)
 		{
 			string ticks = DateTime.Now.Ticks.ToString();
 			string href = @"collection/" + ticks + @".xml";
 			string path = Path.Combine(AppPath.PhysicalPath , href);
 
 			// Item in default.xml
-			XmlElement item = collctionDom.CreateElement("a");
+			XmlElement item = collectionDom.CreateElement("a");
 			item.SetAttribute("href" , href);
 			item.InnerText = name;
-			collctionDom.DocumentElement.SelectSingleNode("body").AppendChild( item );
+			collectionDom.DocumentElement.SelectSingleNode("body").AppendChild( item );
 
 			// New Xml file
 			XmlTextWriter writer = new XmlTextWriter( File.Create( path ) , HttpContext.Current.Response.ContentEncoding );
@@ -112,9 +112,9 @@ namespace ObdeDex.Blog
 		/// <summary>
 		/// Rename collection
 		/// </summary>
-		private void RenameCollection(XmlDocument collctionDom , string idx , string name)
+		private void RenameCollection(XmlDocument collectionDom , string idx , string name)
 		{
-			XmlNode item = collctionDom.DocumentElement.SelectSingleNode("body").ChildNodes[int.Parse(idx)];
+			XmlNode item = collectionDom.DocumentElement.SelectSingleNode("body").ChildNodes[int.Parse(idx)];
 			item.InnerText = name;
 			string path = Path.Combine(AppPath.PhysicalPath , item.Attributes["href"].Value);
 
@@ -127,11 +127,11 @@ namespace ObdeDex.Blog
 		/// <summary>
 		/// Remove collection
 		/// </summary>
-		/// <param name="collctionDom"></param>
+		/// <param name="collectionDom"></param>
 		/// <param name="idx"></param>
-		private void RemoveCollection(XmlDocument collctionDom , string idx)
+		private void RemoveCollection(XmlDocument collectionDom , string idx)
 		{
-			XmlNode item = collctionDom.DocumentElement.SelectSingleNode("body").ChildNodes[int.Parse(idx)];
+			XmlNode item = collectionDom.DocumentElement.SelectSingleNode("body").ChildNodes[int.Parse(idx)];
 			string path = Path.Combine( AppPath.PhysicalPath , item.Attributes["href"].Value );
 			if(File.Exists(path))
 			{
@@ -143,36 +143,36 @@ namespace ObdeDex.Blog
 		/// <summary>
 		/// Add item
 		/// </summary>
-		/// <param name="collctionDom"></param>
+		/// <param name="collectionDom"></param>
 		/// <param name="title"></param>
 		/// <param name="href"></param>
 		/// <param name="describe"></param>
-		private void AddItem(XmlDocument collctionDom , string title , string href , string describe)
+		private void AddItem(XmlDocument collectionDom , string title , string href , string describe)
 		{
-			XmlElement p = collctionDom.CreateElement("p");
-			XmlElement a = collctionDom.CreateElement("a");
+			XmlElement p = collectionDom.CreateElement("p");
+			XmlElement a = collectionDom.CreateElement("a");
 			a.SetAttribute("href" , href);
 			a.InnerText = title;
 			p.AppendChild(a);
 
-			XmlElement d = collctionDom.CreateElement("p");
+			XmlElement d = collectionDom.CreateElement("p");
 			d.InnerText = describe;
 			p.AppendChild(d);
 
-			collctionDom.DocumentElement.SelectSingleNode("body").AppendChild( p );
+			collectionDom.DocumentElement.SelectSingleNode("body").AppendChild( p );
 		}
 
 		/// <summary>
 		/// Change item
 		/// </summary>
-		/// <param name="collctionDom"></param>
+		/// <param name="collectionDom"></param>
 		/// <param name="idx"></param>
 		/// <param name="title"></param>
 		/// <param name="href"></param>
 		/// <param name="describe"></param>
-		private void ChangeItem(XmlDocument collctionDom , string idx , string title , string href , string describe)
+		private void ChangeItem(XmlDocument collectionDom , string idx , string title , string href , string describe)
 		{
-			XmlElement item = (XmlElement)collctionDom.DocumentElement.SelectSingleNode("body").ChildNodes[int.Parse(idx)];
+			XmlElement item = (XmlElement)collectionDom.DocumentElement.SelectSingleNode("body").ChildNodes[int.Parse(idx)];
 			item.FirstChild.Attributes["href"].Value = href;
 			item.FirstChild.InnerText = title;
 			item.LastChild.InnerText = describe;
@@ -182,11 +182,11 @@ namespace ObdeDex.Blog
 		/// <summary>
 		/// Delete item
 		/// </summary>
-		/// <param name="collctionDom"></param>
+		/// <param name="collectionDom"></param>
 		/// <param name="idx"></param>
-		private void DeleteItem(XmlDocument collctionDom , string idx)
+		private void DeleteItem(XmlDocument collectionDom , string idx)
 		{
-			XmlNode body = collctionDom.DocumentElement.SelectSingleNode("body");
+			XmlNode body = collectionDom.DocumentElement.SelectSingleNode("body");
 			body.RemoveChild( body.ChildNodes[int.Parse(idx)] );
 		}
 	}

@@ -6,7 +6,7 @@ using ObdeDex.Component.DataFactory;
 namespace ObdeDex.Blog
 {
 	/// <summary>
-	/// TopiDetail 的摘要说明
+	/// TopicDetail 的摘要说明
 	/// </summary>
 	public class TopicDetail : IHttpHandler
 	{

@@ -27,9 +27,9 @@ namespace ObdeDex.Blog.Task
 
         public override void Execute()
 		{
-            string vc = Params["id"];
-			string file = Params["page"];
-			string filePath = Path.Combine(SitePath, "topic\\" + vc + "\\" + file + ".xml");
+            string id = Params["id"];
+			string page = Params["page"];
+			string filePath = Path.Combine(SitePath, "topic\\" + id + "\\" + page + ".xml");
 
 			if ( !IsUnderFolder(Path.Combine(SitePath, "topic"), filePath) ) {
 				return;
@@ -40,10 +40,10 @@ namespace ObdeDex.Blog.Task
 			if ( File.Exists(filePath) ) {
 				xmlDoc.Load(filePath);
 			} else {
-				if ( file != "1" ) {
-					xmlDoc.LoadXml("<?xml version=\"1.0\" encoding=\"utf-8\" ?><?xml-stylesheet type=\"text/xsl\" href=\"../../ui/common/container.xsl\"?><html><head><meta http-equiv=\"Content-Type\" content=\"text/html; charset=utf-8\" /><title>topic-" + vc + "-comment-page-" + file + "</title></head><body><p><a href=\"" + (int.Parse(file)-1).ToString() + ".xml\">Previous</a></p></body></html>");
+				if ( page != "1" ) {
+					xmlDoc.LoadXml("<?xml version=\"1.0\" encoding=\"utf-8\" ?><?xml-stylesheet type=\"text/xsl\" href=\"../../ui/common/container.xsl\"?><html><head><meta http-equiv=\"Content-Type\" content=\"text/html; charset=utf-8\" /><title>topic-" + id + "-comment-page-" + page + "</title></head><body><p><a href=\"" + (int.Parse(page)-1).ToString() + ".xml\">Previous</a></p></body></html>");
 				} else {
-					xmlDoc.LoadXml("<?xml version=\"1.0\" encoding=\"utf-8\" ?><?xml-stylesheet type=\"text/xsl\" href=\"../../ui/common/container.xsl\"?><html><head><meta http-equiv=\"Content-Type\" content=\"text/html; charset=utf-8\" /><title>topic-" + vc + "-comment-page-" + file + "</title></head><body /></html>");
+					xmlDoc.LoadXml("<?xml version=\"1.0\" encoding=\"utf-8\" ?><?xml-stylesheet type=\"text/xsl\" href=\"../../ui/common/container.xsl\"?><html><head><meta http-equiv=\"Content-Type\" content=\"text/html; charset=utf-8\" /><title>topic-" + id + "-comment-page-" + page + "</title></head><body /></html>");
 				}
 			}
 			
@@ -68,7 +68,7 @@ namespace ObdeDex.Blog.Task
 			a.SetAttribute("id", Params["id"]);
 			a.SetAttribute("name", Params["sign"]);
 			a.SetAttribute("site", Params["site"]);
-			a.SetAttribute("href", $"topic/{Params["id"]}/{file}.xml");
+			a.SetAttribute("href", $"topic/{Params["id"]}/{page}.xml");
 			a.InnerText = Function.StringCut(Params["content"], 64);
 			
 			body = xmlDoc.DocumentElement.SelectSingleNode("body");

@@ -7,11 +7,11 @@ namespace ObdeDex.Blog.Task
 {
     public static class Serialization
     {
-        private static string SavaPath = string.Empty;
+        private static string SavePath = string.Empty;
 
         public static void Serialize(Queue<TaskBase> queue)
         {
-            FileStream sw = File.Create(Path.Combine(SavaPath, "task.bin"), 1024, FileOptions.WriteThrough);
+            FileStream sw = File.Create(Path.Combine(SavePath, "task.bin"), 1024, FileOptions.WriteThrough);
             try
             {
                 IFormatter formatter = new BinaryFormatter();
@@ -25,8 +25,8 @@ namespace ObdeDex.Blog.Task
 
         public static Queue<TaskBase> Deserialize()
         {
-            SavaPath = AppPath.PhysicalPath;
-            string fullName = Path.Combine(SavaPath, "task.bin");
+            SavePath = AppPath.PhysicalPath;
+            string fullName = Path.Combine(SavePath, "task.bin");
             if (File.Exists(fullName))
             {
                 Queue<TaskBase> queue;

@@ -3,5 +3,5 @@ using ObdeDex.Component;
 
 namespace ObdeDex.Blog.TrackBack
 {
-	public delegate void PingCompeletedHandler(object sender, PingEventArgs e);
+	public delegate void PingCompletedHandler(object sender, PingEventArgs e);
 }

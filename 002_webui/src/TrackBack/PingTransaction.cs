@@ -76,7 +76,7 @@ namespace ObdeDex.Blog.TrackBack
 		/// <summary>
 		/// 事件初始化
 		/// </summary>
-		public event PingCompeletedHandler OnPingCompeletedEventHandler;
+		public event PingCompletedHandler OnPingCompletedEventHandler;
 
 		/// <summary>
 		/// 要发送到的Url列表
@@ -231,15 +231,15 @@ namespace ObdeDex.Blog.TrackBack
 			writeStream.Write(data , 0 , data.Length);
 			writeStream.Close();
 			
-			request.BeginGetResponse(new AsyncCallback(On_PingCompelete) , this);
+			request.BeginGetResponse(new AsyncCallback(On_PingComplete) , this);
 			
 			manualResetEvent.WaitOne();
 		}
 		
-		private static void On_PingCompelete(IAsyncResult ar)
+		private static void On_PingComplete(IAsyncResult ar)
 		{
 			Ping ping = (Ping)ar.AsyncState;
-			if (ping.OnPingCompeletedEventHandler != null)
+			if (ping.OnPingCompletedEventHandler != null)
 			{
 				HttpWebResponse response = null;
 				XmlDocument dom = new XmlDocument();
@@ -249,7 +249,7 @@ namespace ObdeDex.Blog.TrackBack
 					response = (HttpWebResponse)ping.request.EndGetResponse(ar);
 					dom.Load(response.GetResponseStream());
 					PingEventArgs e = new PingEventArgs((XmlNode)dom.DocumentElement);
-					ping.OnPingCompeletedEventHandler(ping , e);
+					ping.OnPingCompletedEventHandler(ping , e);
 				}
 				catch { }
 				finally

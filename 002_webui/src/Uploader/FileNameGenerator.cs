@@ -12,8 +12,8 @@ namespace ObdeDex.Blog.Uploader
 
 		public string GenerateFileName(string filename)
 		{
-			Component.Security.Ticket _blogCook = ObdeDex.Component.Security.Ticket.Get("ticket");
-			if (_blogCook != null && _blogCook.Authenticate())
+			Component.Security.Ticket ticket = ObdeDex.Component.Security.Ticket.Get("ticket");
+			if (ticket != null && ticket.Authenticate())
 			{
 				//不准上传jpeg
 				filename = Regex.Replace(filename, @"\.jpeg\s*$", ".jpg", RegexOptions.IgnoreCase);

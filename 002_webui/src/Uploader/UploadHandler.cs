@@ -56,14 +56,14 @@ namespace ObdeDex.Blog.Uploader
 
 
         #region  Utility methods
-        private void Thumb(string fullName, string thumbFloder, int width)
+        private void Thumb(string fullName, string thumbFolder, int width)
         {
-            Thumb(fullName, thumbFloder, width, 0);
+            Thumb(fullName, thumbFolder, width, 0);
         }
 
-        private void Thumb(string fullName, string thumbFloder, int width, int height)
+        private void Thumb(string fullName, string thumbFolder, int width, int height)
         {
-            string newpath=Path.Combine(Path.GetDirectoryName(fullName), thumbFloder);
+            string newpath=Path.Combine(Path.GetDirectoryName(fullName), thumbFolder);
             if(!Directory.Exists(newpath))
                 Directory.CreateDirectory(newpath);
             Image image = Image.FromFile(fullName);
