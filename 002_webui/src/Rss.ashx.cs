@@ -32,7 +32,7 @@ namespace ObdeDex.Blog
 
 			using ( DBAM dbAM = new DBAM() )
 			{
-				dbAM.BuildParameters( "rsshead", (NameValueCollection)null );
+				dbAM.BuildParameters( "rsshead", null );
 
 				DbDataReader reader = dbAM.ExecuteReader();
 
@@ -93,7 +93,7 @@ namespace ObdeDex.Blog
 					reader.Close();
 
 					dbAM.Reset();
-					dbAM.BuildParameters( "rssbody", (NameValueCollection)null );
+					dbAM.BuildParameters( "rssbody", null );
 
 					reader = dbAM.ExecuteReader();
 

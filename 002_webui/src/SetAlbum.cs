@@ -68,11 +68,11 @@ namespace ObdeDex.Blog
 			DBAM db = new DBAM();
 			try
 			{
-				db.BuildParameters("createalbum",(NameValueCollection)null);
+				db.BuildParameters("createalbum",null);
 				if ( db.Execute()>0 )
 				{
 					db.Reset();
-					db.BuildParameters("lastalbum",(NameValueCollection)null);
+					db.BuildParameters("lastalbum",null);
 					DbDataReader reader = db.ExecuteReader();
 					reader.Read();
 					string id = reader.GetValue(0).ToString();

@@ -33,7 +33,7 @@ namespace ObdeDex.Blog.Topic
 					oAM.Execute();
 
 					oAM.Reset();
-					oAM.BuildParameters("lasttopic", (NameValueCollection)null);
+					oAM.BuildParameters("lasttopic", null);
 					DbDataReader rd = oAM.ExecuteReader();
 					if (rd.Read())
 					{
@@ -49,7 +49,7 @@ namespace ObdeDex.Blog.Topic
 							string title = form["title"];
 
 							string[] tagids = AddTags(topic, tags);
-							string path = Path.Combine(AppPath.PhysicalPath, "topic\\" + topic.ToString());
+							string path = Path.Combine(AppPath.PhysicalPath, "topic\\" + topic);
 
 							if (!Directory.Exists(path))
 							{

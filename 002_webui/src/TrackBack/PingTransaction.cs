@@ -248,7 +248,7 @@ namespace ObdeDex.Blog.TrackBack
 				{
 					response = (HttpWebResponse)ping.request.EndGetResponse(ar);
 					dom.Load(response.GetResponseStream());
-					PingEventArgs e = new PingEventArgs((XmlNode)dom.DocumentElement);
+					PingEventArgs e = new PingEventArgs(dom.DocumentElement);
 					ping.OnPingCompletedEventHandler(ping , e);
 				}
 				catch { }
